@@ -96,6 +96,7 @@ public sealed class Plugin : BaseUnityPlugin
         Debug.Log("[SHA-MP] " + playerName + " on UDP port " + ((IPEndPoint)socket.Client.LocalEndPoint).Port + "; peers: " + string.Join(", ", peers));
     }
 
+    // Frees the port and the patches, so a plugin added later (as each test adds one) starts afresh.
     private void OnDestroy() { socket.Close(); harmony.UnpatchAll(Guid); }
 
     private void Update()
