@@ -48,15 +48,15 @@ namespace SirenHeadMultiplayer
                         // A parent must come earlier in the list than its child, so bones[parent]
                         // already exists here; -1 parents the bone to this object.
                         if (parent < -1 || parent >= i) throw new InvalidDataException("Invalid bone hierarchy.");
-                        var transform = new GameObject(name).transform;
-                        transform.SetParent(parent < 0 ? this.transform : bones[parent], false);
+                        var bone = new GameObject(name).transform;
+                        bone.SetParent(parent < 0 ? this.transform : bones[parent], false);
                         var pose = ReadPose(reader);
-                        transform.localPosition = pose.Position;
-                        transform.localRotation = pose.Rotation;
-                        bones[i] = transform;
+                        bone.localPosition = pose.Position;
+                        bone.localRotation = pose.Rotation;
+                        bones[i] = bone;
                         // Dictionary.Add throws on a duplicate bone name, which rejects such an
                         // asset.
-                        namedBones.Add(name, transform);
+                        namedBones.Add(name, bone);
                     }
                     // The asset must contain bones named Head, Spine01, UpLeg/Leg/Arm/ForeArm with
                     // _L and _R, or a lookup throws KeyNotFoundException.
